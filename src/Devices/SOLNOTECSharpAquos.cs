@@ -856,7 +856,7 @@ namespace SOLNOTEC.Devices
         /// inputs <c>input1..input9</c>, each carrying video and audio, and the
         /// <c>display</c> and <c>audioOut</c> sinks with their available routes.
         /// </summary>
-        public void build(IList<string> inputNames)
+        public void build(IList<string> inputNames = null)
         {
             onConsole?.Invoke(String.Format(
                 @"SharpDisplay.build {0}",

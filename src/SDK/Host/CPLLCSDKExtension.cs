@@ -297,6 +297,8 @@ namespace SOLNOTEC.SDK.Host
          return handleApplyConfigurationItemsReturn();
          }
 
+      protected void endExtension(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func) { establishConfiguration(func); }
+
       protected void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
          {
          if (onConsole != null) onConsole(SOLNOTECKey.Decode ( - 1878561484));
