@@ -113,6 +113,8 @@ namespace SOLNOTEC.Support
                         else { if (val > target) val--; }
                         requestAnalog(val);
                        }
+                     // Once the target is reached the ramp stops, so it is reported only once.
+                     if (_value == target) abortTimer();
                     }
                   fire();
                };
@@ -175,6 +177,8 @@ namespace SOLNOTEC.Support
                      {
                      if (timer == null || cnt != ext) return;
                      repeat = adjustToAttempt(up);
+                     // While held and not yet at Max or Min, step again every incrementTimer ms.
+                     if (repeat) { timer.Interval = Math.Max((int)incrementTimer, 1); timer.Start(); }
                      }
                   fire();
                   };

@@ -13,8 +13,8 @@ namespace SOLNOTEC.Support
          if (lead == null) lead = string.Empty;
          if (data == null || data.Length == 0) return lead;
 
-         // Every 20th byte is preceded by "\x" instead of a space. Bytes are printed without zero
-         // padding, so 0x0A appears as "A".
+         // Every 20th byte is preceded by "\x" instead of a space. Each byte is two hex digits, so
+         // 0x0A appears as "0A".
          const int bytesPerLine = 20;
          int n = (data.Length + bytesPerLine - 1) / bytesPerLine;
          // This allows 3 chars per byte plus 2 per group. For example, 45 bytes gives n = 3.
@@ -23,7 +23,7 @@ namespace SOLNOTEC.Support
          for (int i = 0; i < data.Length; i++)
             {
             if (i > 0) if (i % bytesPerLine == 0) sb.Append("\\x"); else sb.Append(' ');
-            sb.Append(data[i].ToString("X"));
+            sb.Append(data[i].ToString("X2"));
             }
          return sb.ToString();
          }
