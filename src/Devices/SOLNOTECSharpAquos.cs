@@ -67,8 +67,8 @@ namespace SOLNOTEC.Devices
         // wire & response state
         PCQueue<string> queue; // serialized TX queue
         /// <summary>
-        /// Held without the trailing CR, so it can be compared with a trimmed echo line. Guarded by
-        /// responseLock.
+        /// Held without the trailing CR and the value's padding, so it can be compared with a
+        /// trimmed echo line. Guarded by responseLock.
         /// </summary>
         string pendingCommand; // framed command awaiting (or in) its response
         bool responded; // pendingCommand has been paired with a response
@@ -667,7 +667,7 @@ namespace SOLNOTEC.Devices
                 {
                     // Set before send(), so a reply arriving on the receive thread during send()
                     // pairs with this command.
-                    pendingCommand = framed.TrimEnd('\r');
+                    pendingCommand = framed.Trim();
                     responded = false;
                 }
 
