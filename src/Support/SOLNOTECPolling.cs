@@ -36,6 +36,7 @@ namespace SOLNOTEC.Support
       readonly object sync = new object();
       readonly Timer timer;
       int period, interval;              // seconds
+      int starts;                        // Start calls, so a tick that a Start overtook sets no timeout
       bool running, disposed;
 
       public SOLNOTECPolling()
@@ -55,6 +56,7 @@ namespace SOLNOTEC.Support
             if (disposed) return;
             this.period = interval = Math.Max(period, 1);
             running = true;
+            starts++;
             timer.Change(0, Timeout.Infinite);
             }
          }
@@ -95,11 +97,17 @@ namespace SOLNOTEC.Support
 
       void tick(object state)
          {
-         lock (sync) if (!running) return;
+         int started;
+         lock (sync)
+            {
+            if (!running) return;
+            started = starts;
+            }
          try { onTimedout?.Invoke(); }
          catch (Exception e) { onException?.Invoke("SOLNOTECPolling.onTimedout", e); }
-         // The next timeout is set after this one, at the interval that holds now.
-         lock (sync) if (running) timer.Change(interval * 1000, Timeout.Infinite);
+         // The next timeout is set after this one, at the interval that holds now, unless a Start
+         // came meanwhile and set its own.
+         lock (sync) if (running && started == starts) timer.Change(interval * 1000, Timeout.Infinite);
          }
       }
    }
