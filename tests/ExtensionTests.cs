@@ -73,12 +73,6 @@ public class ExtensionTests
 {
     static readonly string Skipped = SOLNOTECKey.Decode(-1878590881), LinkMessage = SOLNOTECKey.Decode(-1878620661);
 
-    static bool Until(Func<bool> done, int ms)
-    {
-        for (var end = DateTime.UtcNow.AddMilliseconds(ms); !done(); Thread.Sleep(10)) if (DateTime.UtcNow > end) return false;
-        return true;
-    }
-
     [Fact]
     public void ConfigurationPassHandsHostValuesToThePromptsAndErrorsBack()
     {
@@ -146,7 +140,7 @@ public class ExtensionTests
         Assert.True(entered.Wait(5000));
         if (!doneInside) x.LinkDone();
         go.Set();
-        Assert.Equal(doneInside, Until(() => runs.Count == 2, doneInside ? 5000 : 500));
+        Assert.Equal(doneInside, Wait.Until(() => runs.Count == 2, doneInside ? 5000 : 500));
     }
 
     [Fact]
@@ -155,12 +149,12 @@ public class ExtensionTests
         using var x = new Ext();
         var runs = new ConcurrentQueue<string>();
         x.LinkAgain(() => runs.Enqueue("a"));
-        Assert.True(Until(() => runs.Count == 1, 5000));
+        Assert.True(Wait.Until(() => runs.Count == 1, 5000));
         x.LinkAgain(() => runs.Enqueue("b")); // the same poller: its next timeout is a period away
-        Assert.False(Until(() => runs.Count > 1, 300));
+        Assert.False(Wait.Until(() => runs.Count > 1, 300));
         x.LinkDone();
         x.LinkAgain(() => runs.Enqueue("c")); // a new poller: runs at once
-        Assert.True(Until(() => runs.Count == 2, 5000));
+        Assert.True(Wait.Until(() => runs.Count == 2, 5000));
         Assert.Equal(new[] { "a", "c" }, runs);
     }
 
@@ -189,11 +183,11 @@ public class ExtensionTests
         {
             x.onConsole("marker-1");
             x.Resources.InitLogger.DebugEnabled = true;
-            Assert.True(Until(() => x.debug.Count == 1, 5000));
+            Assert.True(Wait.Until(() => x.debug.Count == 1, 5000));
             Assert.True(x.isTesting);
             x.onConsole("marker-2");
             x.Resources.InitLogger.DebugEnabled = false;
-            Assert.True(Until(() => x.debug.Count == 2, 5000));
+            Assert.True(Wait.Until(() => x.debug.Count == 2, 5000));
             x.onConsole("marker-3");
         }
         finally { Console.SetOut(console); }
@@ -215,7 +209,7 @@ public class ExtensionTests
         x.sharp = sharp;
         using var entity = x.entity = new CPLLCSDKDeviceFlatPanelDisplay(x, sharp.display);
         entity.PowerOn(); // no key checked yet: reaches the panel
-        Assert.True(Until(() => panel.power, 5000));
+        Assert.True(Wait.Until(() => panel.power, 5000));
         x.pass = x.onEnd; // as Extension ends a clean pass
         Assert.Null(x.Pass(A.First, id: Ext.Key, value: "ANY-KEY"));
         Assert.False(x.isLicensed);
@@ -271,7 +265,7 @@ public class ExtensionTests
         using var scoped = new SOLNOTECPolling(); // made in x's scope
         int ticks = 0, links = 0;
         x.LinkAgain(() => Interlocked.Increment(ref links));
-        Assert.True(Until(() => links == 1, 5000));
+        Assert.True(Wait.Until(() => links == 1, 5000));
         x.Dispose();
         scoped.onTimedout = () => Interlocked.Increment(ref ticks);
         scoped.Start(1); // released with x: never fires

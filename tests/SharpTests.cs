@@ -37,13 +37,6 @@ namespace Tests
             sharp.Dispose();
         }
 
-        static bool Until(Func<bool> done, int ms = 3000)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.ElapsedMilliseconds < ms) Thread.Sleep(10);
-            return done();
-        }
-
         // Links (polling 0 = no polling, so no query races the test) and waits for the startup
         // exchange: the power query, and while on, the status refresh it triggers.
         void Start(bool on, int polling = 0)
@@ -51,7 +44,7 @@ namespace Tests
             panel.power = on;
             sharp.pollingSeconds = polling;
             sharp.Link();
-            Assert.True(Until(() => sent.Contains(on ? "IAVD????\r" : "POWR????\r")));
+            Assert.True(Wait.Until(() => sent.Contains(on ? "IAVD????\r" : "POWR????\r")));
         }
 
         [Fact]
@@ -60,17 +53,17 @@ namespace Tests
             Start(false);
             Assert.False(display.isOn);
             display.power.onOn();
-            Assert.True(Until(() => panel.power && sent.Last() == "POWR1   \r"));
+            Assert.True(Wait.Until(() => panel.power && sent.Last() == "POWR1   \r"));
             Assert.True(display.isOn);
             Assert.Equal(SOLNOTECDevicePowerState.On, display.power.state);
             display.power.onOff();
-            Assert.True(Until(() => !panel.power && sent.Last() == "POWR0   \r"));
+            Assert.True(Wait.Until(() => !panel.power && sent.Last() == "POWR0   \r"));
             Assert.Equal(SOLNOTECDevicePowerState.Off, display.power.state);
             display.power.onToggle();
-            Assert.True(Until(() => panel.power && sent.Last() == "POWR1   \r"));
+            Assert.True(Wait.Until(() => panel.power && sent.Last() == "POWR1   \r"));
             Assert.True(display.isOn);
             display.power.onToggle();
-            Assert.True(Until(() => !panel.power && sent.Last() == "POWR0   \r"));
+            Assert.True(Wait.Until(() => !panel.power && sent.Last() == "POWR0   \r"));
             Assert.False(display.isOn);
         }
 
@@ -84,7 +77,7 @@ namespace Tests
             panel.volume = start;
             Start(true);
             (up ? display.audio.onRaise : display.audio.onLower)(SOLNOTECCommandFunction.Pulse);
-            Assert.True(Until(() => sent.Last() == frame));
+            Assert.True(Wait.Until(() => sent.Last() == frame));
             Assert.Equal(level, panel.volume);
             Assert.Equal(level / 60.0, display.audio.relative, 6);
         }
@@ -98,7 +91,7 @@ namespace Tests
             panel.muted = true;
             Start(true);
             display.audio.onSetRelative(relative);
-            Assert.True(Until(() => sent.Last() == frame));
+            Assert.True(Wait.Until(() => sent.Last() == frame));
             Assert.Equal(level, panel.volume);
             Assert.Equal(level / 60.0, display.audio.relative, 6);
             Assert.False(display.audio.isMuted);
@@ -110,7 +103,7 @@ namespace Tests
             Start(true);
             var clock = Stopwatch.StartNew();
             display.audio.onLower(SOLNOTECCommandFunction.High);
-            Assert.True(Until(() => panel.volume <= 16));
+            Assert.True(Wait.Until(() => panel.volume <= 16));
             // The press steps at once, then 250 ms a step: four steps take about 750 ms.
             Assert.InRange(clock.ElapsedMilliseconds, 600, 2000);
             display.audio.onLower(SOLNOTECCommandFunction.Low);
@@ -127,13 +120,13 @@ namespace Tests
         {
             Start(true);
             display.audio.onMute();
-            Assert.True(Until(() => panel.muted && sent.Last() == "MUTE1   \r"));
+            Assert.True(Wait.Until(() => panel.muted && sent.Last() == "MUTE1   \r"));
             Assert.True(display.audio.isMuted);
             display.audio.onUnmute();
-            Assert.True(Until(() => !panel.muted && sent.Last() == "MUTE2   \r"));
+            Assert.True(Wait.Until(() => !panel.muted && sent.Last() == "MUTE2   \r"));
             Assert.False(display.audio.isMuted);
             display.audio.onToggleMute();
-            Assert.True(Until(() => panel.muted && sent.Last() == "MUTE0   \r"));
+            Assert.True(Wait.Until(() => panel.muted && sent.Last() == "MUTE0   \r"));
             Assert.True(display.audio.isMuted);
         }
 
@@ -156,7 +149,7 @@ namespace Tests
                 Assert.Equal(before, sent.Count);
                 source = "input1";
             }
-            Assert.True(Until(() => panel.input == input && sent.Last() == (frame ?? "IAVD????\r")));
+            Assert.True(Wait.Until(() => panel.input == input && sent.Last() == (frame ?? "IAVD????\r")));
             var routes = display.media.activeRoutes;
             Assert.Equal(source, routes[SharpDisplay.cDisplay].Video);
             Assert.Equal(source, routes[SharpDisplay.cDisplay].Audio);
@@ -192,7 +185,7 @@ namespace Tests
         {
             sharp.pollingSeconds = 0;
             sharp.Link(new[] { "Cable", " ", null, "Laptop" });
-            Assert.True(Until(() => sent.Count == 2));
+            Assert.True(Wait.Until(() => sent.Count == 2));
             Assert.Equal(new[] { "RSPW1   \r", "POWR????\r" }, sent);
             var nodes = display.media.nodes;
             Assert.Equal(new[] { "Cable", "HDMI 1", "HDMI 2", "Laptop", "HDMI 9" },
@@ -213,7 +206,7 @@ namespace Tests
             {
                 Start(false);
                 lone.Link();
-                Assert.True(Until(() => unanswered.Count(f => f == "RSPW1   \r") == 2, 7000));
+                Assert.True(Wait.Until(() => unanswered.Count(f => f == "RSPW1   \r") == 2, 7000));
                 Assert.InRange(clock.ElapsedMilliseconds, 4500, 6500);
                 Thread.Sleep(300);
                 Assert.Single(sent, "RSPW1   \r");
@@ -233,14 +226,14 @@ namespace Tests
             Start(true, 1);
             Assert.True(display.isAvailable);
             panel.silent = true;
-            Assert.True(Until(() => !display.isAvailable, 6000));
+            Assert.True(Wait.Until(() => !display.isAvailable, 6000));
             var ticks = polls.ToList();
             int offline = ticks.FindIndex(p => p.Item1.EndsWith(" 2"));
             Assert.EndsWith(" 1", ticks[offline - 1].Item1);
             // The first missed poll doubles the 1 s interval.
             Assert.InRange(ticks[offline].Item2 - ticks[offline - 1].Item2, 1700, 2600);
             panel.silent = false;
-            Assert.True(Until(() => display.isAvailable, 4000));
+            Assert.True(Wait.Until(() => display.isAvailable, 4000));
             // While on, a poll queries all status, not just power.
             Assert.True(sent.Count(f => f == "VOLM????\r") >= 2);
             sharp.Dispose();
@@ -269,9 +262,9 @@ namespace Tests
         {
             sharp.onSend = f => sent.Enqueue(f);
             sharp.command("VOLM", "????");
-            Assert.True(Until(() => sent.Count == 1));
+            Assert.True(Wait.Until(() => sent.Count == 1));
             foreach (string part in deliveries.Split('|')) sharp.Received(part);
-            Assert.True(Until(() => sharp.get("VOLM") == "25"));
+            Assert.True(Wait.Until(() => sharp.get("VOLM") == "25"));
             Assert.Equal(25 / 60.0, display.audio.relative, 6);
         }
 
@@ -286,14 +279,14 @@ namespace Tests
             sharp.onSend = f => sent.Enqueue(f);
             sharp.command(id, value);
             sharp.command("VOLM", "????");
-            Assert.True(Until(() => sent.Count == 1));
+            Assert.True(Wait.Until(() => sent.Count == 1));
             sharp.Received(id + value + "\r");
             Thread.Sleep(200);
             Assert.Single(sent);
             sharp.Received("OK\r");
-            Assert.True(Until(() => sent.Count == 2));
+            Assert.True(Wait.Until(() => sent.Count == 2));
             sharp.Received("VOLM????\r25\r");
-            Assert.True(Until(() => sharp.get("VOLM") == "25"));
+            Assert.True(Wait.Until(() => sharp.get("VOLM") == "25"));
         }
 
         [Fact]
@@ -309,7 +302,7 @@ namespace Tests
                 b.onTimedout = () => { restored.Enqueue(clock.ElapsedMilliseconds); b.Failed(); b.Succeeded(); };
                 a.Start(1);
                 b.Start(1);
-                Assert.True(Until(() => capped.Count >= 2 && restored.Count >= 2, 4000));
+                Assert.True(Wait.Until(() => capped.Count >= 2 && restored.Count >= 2, 4000));
             }
             long[] t = capped.ToArray(), r = restored.ToArray();
             Assert.InRange(t[0], 0, 300);

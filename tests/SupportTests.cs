@@ -9,13 +9,6 @@ namespace Tests
 {
     public class AnalogTests
     {
-        static bool waitUntil(Func<bool> done, int ms = 3000)
-        {
-            var end = DateTime.UtcNow.AddMilliseconds(ms);
-            while (!done() && DateTime.UtcNow < end) Thread.Sleep(10);
-            return done();
-        }
-
         static (SOLNOTECAnalog, List<ushort>) analog(ushort start)
         {
             var a = new SOLNOTECAnalog() { Min = 2, Max = 8, startTimer = 30, incrementTimer = 20 };
@@ -32,7 +25,7 @@ namespace Tests
         {
             var (a, seen) = analog(5);
             if (up) a.Raise(true); else a.Lower(true);
-            Assert.True(waitUntil(() => a.uShortValue == (up ? 8 : 2)));
+            Assert.True(Wait.Until(() => a.uShortValue == (up ? 8 : 2)));
             Thread.Sleep(100);
             lock (seen) Assert.Equal(up ? new ushort[] { 6, 7, 8 } : new ushort[] { 4, 3, 2 }, seen);
             a.Dispose();
@@ -44,7 +37,7 @@ namespace Tests
             var (a, seen) = analog(2);
             a.incrementTimer = 100;
             a.Raise(true);
-            Assert.True(waitUntil(() => a.uShortValue >= 4));
+            Assert.True(Wait.Until(() => a.uShortValue >= 4));
             a.Raise(false);
             ushort held = a.uShortValue;
             Thread.Sleep(250);
@@ -61,7 +54,7 @@ namespace Tests
             var seen = new List<ushort>();
             a.onAnalog += v => { lock (seen) seen.Add(v); };
             a.Ramp((ushort)target);
-            Assert.True(waitUntil(() => a.uShortValue == target));
+            Assert.True(Wait.Until(() => a.uShortValue == target));
             Thread.Sleep(500);
             lock (seen)
             {
