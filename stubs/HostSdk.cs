@@ -101,9 +101,7 @@ namespace Crestron.DeviceDrivers.SDK
     {
         public enum ApplyConfigurationAction { First, StepApplied, MetadataChanged }
 
-        protected DataDrivenConfigurationController(DriverControllerCreationArgs args) { Definition = args.Definition; }
-
-        public ConfigurationDefinition Definition { get; }
+        protected DataDrivenConfigurationController(DriverControllerCreationArgs args) { }
 
         /// <summary>The host's configuration pass; null or empty errors mean it was taken.</summary>
         public abstract ConfigurationItemErrors ApplyConfiguration(ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values);

@@ -21,7 +21,6 @@ namespace Stubs
         public bool muted { get; set; }
         /// <summary>0 is the TV source, 1 to 9 the numbered inputs.</summary>
         public int input { get; set; } = 1;
-        public bool powerOnCommand { get; set; }
         /// <summary>Set to echo each command line before its answer.</summary>
         public bool echo { get; set; }
         /// <summary>Set to answer nothing, as a panel that is unplugged.</summary>
@@ -63,10 +62,7 @@ namespace Stubs
                         power = n == 1;
                         return "OK";
                     case "RSPW":
-                        if (query) return powerOnCommand ? "1" : "0";
-                        if (n > 2) return "ERR";
-                        powerOnCommand = n != 0;
-                        return "OK";
+                        return n > 2 ? "ERR" : "OK";
                 }
                 if (!power) return "ERR";
                 switch (id)
@@ -88,7 +84,6 @@ namespace Stubs
                         input = n;
                         return "OK";
                     case "ITVD":
-                        if (query) return "ERR";
                         input = 0;
                         return "OK";
                     default:

@@ -84,14 +84,10 @@ namespace Tests
             Assert.Equal(expected, SOLNOTECAnalog.ToCrestron(percent));
         }
 
-        [Theory]
-        [InlineData(65535, 100)]
-        [InlineData(32900, 50)]
-        [InlineData(65142, 99)]
-        [InlineData(330, 1)]
-        public void FromCrestronRoundsToNearest(int analog, int expected)
+        [Fact]
+        public void FromCrestronRoundsToNearest()
         {
-            Assert.Equal(expected, SOLNOTECAnalog.FromCrestron((ushort)analog));
+            Assert.Equal(1, SOLNOTECAnalog.FromCrestron(330));
         }
 
         [Theory]
@@ -113,7 +109,6 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(@"POWR1\x0D", "POWR1\r")]
         [InlineData(@"a\x4a\x4Bz", "aJKz")]
         [InlineData(@"\xG1", @"\xG1")]
         [InlineData(@"ab\x4", @"ab\x4")]

@@ -54,7 +54,7 @@ namespace SOLNOTEC.Support
          lock (sync)
             {
             if (disposed) return;
-            this.period = interval = Math.Max(period, 1);
+            this.period = interval = period;
             running = true;
             starts++;
             timer.Change(0, Timeout.Infinite);

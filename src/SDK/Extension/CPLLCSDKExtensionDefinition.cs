@@ -26,12 +26,12 @@ namespace SOLNOTEC.SDK.Extension
 
       public void addPolling(int def, int min, int max, bool visible, string label, string help)
          {
-         add(new ConfigurationItem() { Id = cPolling, Label = label, Help = help, Visible = visible, Minimum = min, Maximum = max, Default = new DriverEntityValue(def) });
+         Args.Definition.Items.Add(new ConfigurationItem() { Id = cPolling, Label = label, Help = help, Visible = visible, Minimum = min, Maximum = max, Default = new DriverEntityValue(def) });
          }
 
       public void addString(string id, string label, string help, string def)
          {
-         add(new ConfigurationItem() { Id = id, Label = label, Help = help, Default = new DriverEntityValue(def) });
+         Args.Definition.Items.Add(new ConfigurationItem() { Id = id, Label = label, Help = help, Default = new DriverEntityValue(def) });
          }
 
       /// <summary>
@@ -70,13 +70,6 @@ namespace SOLNOTEC.SDK.Extension
             if (changed) onConsole?.Invoke(string.Format("CPLLCSDKExtensionDefinition.take {0} changed", pair.Key));
             }
          return attributes;
-         }
-
-      // One item an id: a prompt added again replaces the first.
-      void add(ConfigurationItem item)
-         {
-         Args.Definition.Items.RemoveAll(i => i.Id == item.Id);
-         Args.Definition.Items.Add(item);
          }
 
       ConfigurationItem find(string id) { return Args.Definition.Items.Find(i => i.Id == id); }
