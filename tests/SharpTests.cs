@@ -78,6 +78,13 @@ namespace Tests
             Assert.True(Wait.Until(() => sent.Last() == frame));
             Assert.Equal(level, panel.volume);
             Assert.Equal(level / 60.0, display.audio.relative, 6);
+            // The panel did not follow: its next reply equals the stored one, and still republishes
+            var published = new ConcurrentQueue<double>();
+            sharp.onUpdate = d => published.Enqueue(display.audio.relative);
+            panel.volume = start;
+            sharp.queryAll();
+            Assert.True(Wait.Until(() => published.Count > 0));
+            Assert.Equal(start / 60.0, published.Last(), 6);
         }
 
         [Fact]

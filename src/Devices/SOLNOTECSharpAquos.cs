@@ -566,10 +566,9 @@ namespace SOLNOTEC.Devices
                     configure();
                 }
 
-                // Compares the raw reply text with the last stored text, so a steady value polled
-                // repeatedly raises no update.
-                if (display != null && display.apply(id, value)
-                    && text != previous)
+                // apply() reports a change of the model, so a steady value polled repeatedly raises
+                // no update, and a reply that undoes a command the panel did not follow still does.
+                if (display != null && display.apply(id, value))
                 {
                     onUpdate?.Invoke(display);
                 }
@@ -889,6 +888,8 @@ namespace SOLNOTEC.Devices
 
             lock (sync)
             {
+                bool changed;
+
                 switch (name)
                 {
                     case SOLNOTECSharp.cPower:
@@ -898,12 +899,14 @@ namespace SOLNOTEC.Devices
                             return false;
                         }
 
+                        changed = isOn != (value == 1);
+
                         // isOn also decides whether an ERR to the input query is read as the TV
                         // input.
                         isOn = value == 1;
 
                         power.state = isOn ? SOLNOTECDevicePowerState.On : SOLNOTECDevicePowerState.Off;
-                        return true;
+                        return changed;
 
                     case SOLNOTECSharp.cVolume:
                         // Volume query (0..cMaxVolume)
@@ -912,10 +915,12 @@ namespace SOLNOTEC.Devices
                             return false;
                         }
 
+                        changed = volume != value;
+
                         // Later raise/lower steps start from this panel-reported level.
                         volume = value;
                         audio.relative = (double)value / cMaxVolume;
-                        return true;
+                        return changed;
 
                     case SOLNOTECSharp.cMute:
                         // Mute query (1 muted, 2 unmuted)
@@ -924,8 +929,10 @@ namespace SOLNOTEC.Devices
                             return false;
                         }
 
+                        changed = audio.isMuted != (value == 1);
+
                         audio.isMuted = value == 1;
-                        return true;
+                        return changed;
 
                     case SOLNOTECSharp.cInput:
                         // Active input query (1..cInputs)
@@ -934,10 +941,12 @@ namespace SOLNOTEC.Devices
                             return false;
                         }
 
+                        changed = currentSource() != inputId(value);
+
                         // Reply n selects node "input" + n on both sinks. Example: 3 becomes
                         // input3.
                         setRoute(inputId(value));
-                        return true;
+                        return changed;
 
                     case SOLNOTECSharp.cTVInput:
                         // TV source selected
