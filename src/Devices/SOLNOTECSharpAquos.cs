@@ -1,4 +1,3 @@
-using SOLNOTEC;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.BaseClass.EntityModel;
 using SOLNOTEC.BaseClass.EntityModel.AV;
@@ -6,7 +5,6 @@ using SOLNOTEC.Support;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text;
 using System.Threading;
 
@@ -458,7 +456,7 @@ namespace SOLNOTEC.Devices
         /// </summary>
         void process(string line)
         {
-            onConsole?.Invoke(@"SOLNOTECSharp.Received " + line + @"}");
+            onConsole?.Invoke(@"SOLNOTECSharp.Received {" + line + @"}");
 
             try
             {
@@ -515,7 +513,7 @@ namespace SOLNOTEC.Devices
 
                 if (text == cERR)
                 {
-                    onConsole?.Invoke(@"SOLNOTECSharp.Received Panel rejected command " + pending + @"}");
+                    onConsole?.Invoke(@"SOLNOTECSharp.Received Panel rejected command {" + pending + @"}");
 
                     // A rejected input query while the panel is on is read as the TV input being selected
                     if (pending == cInput + cQuery
@@ -575,7 +573,7 @@ namespace SOLNOTEC.Devices
             }
             catch (Exception ex)
             {
-                onException?.Invoke(@"SOLNOTECSharp.Received " + line + @"}", ex);
+                onException?.Invoke(@"SOLNOTECSharp.Received {" + line + @"}", ex);
             }
         }
 
@@ -643,7 +641,7 @@ namespace SOLNOTEC.Devices
 
         void transmit(string framed)
         {
-            onConsole?.Invoke(@"SOLNOTECSharp.transmit " + framed.TrimEnd('\r') + @"}");
+            onConsole?.Invoke(@"SOLNOTECSharp.transmit {" + framed.TrimEnd('\r') + @"}");
 
             // Decremented at dequeue, so initialize() counts only frames still waiting, not the
             // one awaiting its reply.
@@ -865,7 +863,7 @@ namespace SOLNOTEC.Devices
             {
                 // One relative step equals one panel unit. Example: panel level 30 is relative
                 // 0.5.
-                audio.relativeRange = new SOLNOTECRange() { min = 0, max = 1, step = 1.0 / 60 };
+                audio.relativeRange = new SOLNOTECRange() { min = 0, max = 1, step = 1.0 / cMaxVolume };
 
                 audio.hasDecibels = false;
                 audio.hasSetDecibels = false;
@@ -1079,10 +1077,10 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(@"SharpDisplay.buildMedia");
 
-            var columns = new List<SOLNOTECMediaDeviceContentAttribute>() { SOLNOTECMediaDeviceContentAttribute.Video, SOLNOTECMediaDeviceContentAttribute.Audio };
+            var attributes = new List<SOLNOTECMediaDeviceContentAttribute>() { SOLNOTECMediaDeviceContentAttribute.Video, SOLNOTECMediaDeviceContentAttribute.Audio };
 
-            var list = new Dictionary<string, SOLNOTECMediaDeviceNode>();
-            var connector = new Dictionary<string, SOLNOTECMediaDeviceConnector>();
+            var nodes = new Dictionary<string, SOLNOTECMediaDeviceNode>();
+            var connectors = new Dictionary<string, SOLNOTECMediaDeviceConnector>();
             var inputs = new List<string>();
 
             // index 0 is the TV source, 1..cInputs the numbered inputs
@@ -1099,26 +1097,26 @@ namespace SOLNOTEC.Devices
                     name = i == 0 ? @"TV" : String.Format(@"HDMI {0}", i);
                 }
 
-                // Eleven... no: ten source IDs in order, tv first and then input1 to input9.
+                // Ten source IDs in order, tv first and then input1 to input9.
                 inputs.Add(id);
 
                 // Per-input separate connector
-                list[id] = new SOLNOTECMediaDeviceNode() { Entity = null, Name = name, ContentAttributes = columns, SubContainerId = null, };
-                connector[id] = new SOLNOTECMediaDeviceConnector() { Name = name, Node = id, Group = null, SlotLabel = i == 0 ? @"TV" : String.Format(@"Input {0}", i), Type = SOLNOTECMediaDeviceConnectorType.Generic, ContentAttributes = columns };
+                nodes[id] = new SOLNOTECMediaDeviceNode() { Entity = null, Name = name, ContentAttributes = attributes, SubContainerId = null, };
+                connectors[id] = new SOLNOTECMediaDeviceConnector() { Name = name, Node = id, Group = null, SlotLabel = i == 0 ? @"TV" : String.Format(@"Input {0}", i), Type = SOLNOTECMediaDeviceConnectorType.Generic, ContentAttributes = attributes };
             }
 
             // The display sink keeps any entity already assigned to it
-            string speaker = media.nodes != null && media.nodes.ContainsKey(cDisplay) ? media.nodes[cDisplay].Entity : null;
-            list[cDisplay] = new SOLNOTECMediaDeviceNode() { Entity = speaker, Name = @"Audio Out", ContentAttributes = columns, SubContainerId = null, };
+            string entity = media.nodes != null && media.nodes.ContainsKey(cDisplay) ? media.nodes[cDisplay].Entity : null;
+            nodes[cDisplay] = new SOLNOTECMediaDeviceNode() { Entity = entity, Name = @"Audio Out", ContentAttributes = attributes, SubContainerId = null, };
 
             // audio-only sink
-            list[cAudioOut] = new SOLNOTECMediaDeviceNode() { Entity = null, Name = @"Audio Decode", ContentAttributes = new List<SOLNOTECMediaDeviceContentAttribute>() { SOLNOTECMediaDeviceContentAttribute.Audio }, SubContainerId = null, };
+            nodes[cAudioOut] = new SOLNOTECMediaDeviceNode() { Entity = null, Name = @"Audio Decode", ContentAttributes = new List<SOLNOTECMediaDeviceContentAttribute>() { SOLNOTECMediaDeviceContentAttribute.Audio }, SubContainerId = null, };
 
-            connector[cAudioOut] = new SOLNOTECMediaDeviceConnector() { Name = @"Audio Decode", Node = cAudioOut, Group = null, SlotLabel = @"Stereo", Type = SOLNOTECMediaDeviceConnectorType.Generic, ContentAttributes = columns };
+            connectors[cAudioOut] = new SOLNOTECMediaDeviceConnector() { Name = @"Audio Decode", Node = cAudioOut, Group = null, SlotLabel = @"Stereo", Type = SOLNOTECMediaDeviceConnectorType.Generic, ContentAttributes = attributes };
 
             media.hasNodeSubContainers = false;
-            media.nodes = list;
-            media.connectors = connector;
+            media.nodes = nodes;
+            media.connectors = connectors;
 
             media.availableRoutes = new Dictionary<string, SOLNOTECMediaDeviceAvailableRoute>()
             {
@@ -1168,9 +1166,8 @@ namespace SOLNOTEC.Devices
 
             // Requested sources for the display and audio-out sinks
             string videoSource = routes.TryGetValue(cDisplay, out SOLNOTECMediaDeviceActiveRoute video) && video != null ? !String.IsNullOrEmpty(video.Video) ? video.Video : video.Audio : null;
-            // Reuses the out variable for the audioOut entry. The display request falls back to
-            // its audio source and audioOut to its video source.
-            string audioSource = routes.TryGetValue(cAudioOut, out video) && video != null ? !String.IsNullOrEmpty(video.Audio) ? video.Audio : video.Video : null;
+            // The display request falls back to its audio source and audioOut to its video source.
+            string audioSource = routes.TryGetValue(cAudioOut, out SOLNOTECMediaDeviceActiveRoute audioOut) && audioOut != null ? !String.IsNullOrEmpty(audioOut.Audio) ? audioOut.Audio : audioOut.Video : null;
 
             // current display source
             string current;
@@ -1192,7 +1189,7 @@ namespace SOLNOTEC.Devices
                 source = audioSource;
             }
 
-            onConsole?.Invoke(@"SharpDisplay.route audio=" + videoSource + @" engine=" + audioSource + @" engineportid=" + current + @" source=" + source + @"}");
+            onConsole?.Invoke(@"SharpDisplay.route video=" + videoSource + @" audio=" + audioSource + @" current=" + current + @" source=" + source);
 
             // Only known source nodes pass. The two sink IDs are also nodes and are excluded here.
             if (String.IsNullOrEmpty(source) || media.nodes == null || !media.nodes.ContainsKey(source) || source == cDisplay || source == cAudioOut)
