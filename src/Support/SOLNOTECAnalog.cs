@@ -40,10 +40,9 @@ namespace SOLNOTEC.Support
       ushort _startTimer = 250; // ms
       ushort _value;
       System.Timers.Timer timer = null;
-      int ext;                                   // timer stop extension index
-      int cnt, nvc;                          // number times executed, number notified
-      int sc;                                    // set while a thread is notifying
-      readonly object _in_timer = new object();  // one timer at a time
+      int timerGeneration;                       // timer generation, bumped by abortTimer
+      int notified, changes;                     // number of changes notified, number of changes made
+      int notifying;                             // set while a thread is notifying
       readonly object _value_lock = new object(); // make uShortValue thread safe (MOD requirement)
       /// <summary>
       /// Reads and writes take the same lock as the timers, so a value is never read halfway
@@ -83,17 +82,15 @@ namespace SOLNOTEC.Support
                }
             else
                {
-               int step;
-               double ms;
                // For example, a distance of 10 gives 200 ms ticks of 1 step each. A distance of 40
                // gives 50 ms, which is raised to 150 ms with step = 3 + 1 = 4.
-               ms = 2000.0 / Math.Abs(target - curr); step = 1;
+               double ms = 2000.0 / Math.Abs(target - curr); int step = 1;
                if (ms < 150) { step = (int)Math.Round(150 / ms) + 1; ms = 150; }
-               bool incre = target > curr;
+               bool up = target > curr;
 
-               // The timer generation is captured. abortTimer bumps ext, so callbacks from an
-               // older timer return without changing the value.
-               int cnt = this.ext;
+               // The timer generation is captured. abortTimer bumps timerGeneration, so callbacks
+               // from an older timer return without changing the value.
+               int generation = timerGeneration;
                timer = new System.Timers.Timer(ms);
                timer.AutoReset = true;
                timer.Elapsed += delegate (object sender, ElapsedEventArgs args)
@@ -102,20 +99,20 @@ namespace SOLNOTEC.Support
                   ushort val;
                   lock (_value_lock)
                      {
-                     if (timer == null || cnt != ext) return;
+                     if (timer == null || generation != timerGeneration) return;
 
                      i = step;
                      // Each step stops at the target, so an oversized step cannot overshoot it.
                      while (i-- > 0)
                         {
                         val = _value;
-                        if (incre) { if (val < target) val++; }
+                        if (up) { if (val < target) val++; }
                         else { if (val > target) val--; }
                         requestAnalog(val);
-                       }
+                        }
                      // Once the target is reached the ramp stops, so it is reported only once.
                      if (_value == target) abortTimer();
-                    }
+                     }
                   fire();
                };
                timer.Start();
@@ -147,7 +144,7 @@ namespace SOLNOTEC.Support
          // For example, Scale(50, 0, 100, 0, 1000) = 500.
          if (inHigh == inLow) return outLow; // guard - do not divide by zero
          return (short)((((float)(value - inLow))
-               / (float)(inHigh - inLow)) * (outHigh - outLow) + outLow);
+               / (inHigh - inLow)) * (outHigh - outLow) + outLow);
          }
       public ushort IncrementCrestron(ushort percentage) { if (percentage < Max) percentage++; return percentage; } // maths overflow / underflow
       public ushort DecrementCrestron(ushort percentage) { if (percentage > Min) percentage--; return percentage; }
@@ -166,7 +163,7 @@ namespace SOLNOTEC.Support
 
             if (adjustToAttempt(up))
                {
-               int cnt = this.ext;
+               int generation = timerGeneration;
                // A startTimer of 0 is raised to 1 ms, since Timer rejects an interval of 0.
                timer = new System.Timers.Timer(Math.Max((int)startTimer, 1));
                timer.AutoReset = false;
@@ -175,7 +172,7 @@ namespace SOLNOTEC.Support
                   bool repeat;
                   lock (_value_lock)
                      {
-                     if (timer == null || cnt != ext) return;
+                     if (timer == null || generation != timerGeneration) return;
                      repeat = adjustToAttempt(up);
                      // While held and not yet at Max or Min, step again every incrementTimer ms.
                      if (repeat) { timer.Interval = Math.Max((int)incrementTimer, 1); timer.Start(); }
@@ -190,23 +187,23 @@ namespace SOLNOTEC.Support
       bool adjustToAttempt(bool up)
          {
          ushort val = _value;
-         ushort nuV;
-         if (up) nuV = val < Max ? (ushort)(val + 1) : Max;
-         else nuV = val > Min ? (ushort)(val - 1) : Min;
-         requestAnalog(nuV);
+         ushort next;
+         if (up) next = val < Max ? (ushort)(val + 1) : Max;
+         else next = val > Min ? (ushort)(val - 1) : Min;
+         requestAnalog(next);
          // True while another step in the same direction is still possible.
-         return up ? (nuV < Max) : (nuV > Min);
+         return up ? (next < Max) : (next > Min);
          }
       /// <summary>
-      /// Each change increases nvc. fire() compares it with cnt to find out whether there is
-      /// anything left to report.
+      /// Every change is counted in changes. fire() compares it with notified to find out whether
+      /// there is anything left to report.
       /// </summary>
-      void requestAnalog(ushort value) { _value = value; nvc++; }
+      void requestAnalog(ushort value) { _value = value; changes++; }
       void abortTimer()
          {
-         // Bumping ext invalidates every timer callback already queued, even if it runs after the
-         // Stop below.
-         ext++;
+         // Bumping timerGeneration invalidates every timer callback already queued, even if it runs
+         // after the Stop below.
+         timerGeneration++;
          if (timer != null)
             {
             timer.Stop();
@@ -225,7 +222,7 @@ namespace SOLNOTEC.Support
          {
          for (; ; )
             {
-            if (Interlocked.CompareExchange (ref sc, 1, 0) != 0) return; // allow only one thread per service instance to fire
+            if (Interlocked.CompareExchange (ref notifying, 1, 0) != 0) return; // allow only one thread per service instance to fire
             try
                {
                for (; ; )
@@ -233,8 +230,8 @@ namespace SOLNOTEC.Support
                   ushort value;
                   lock (_value_lock)
                      {
-                     if (nvc == cnt) break; // nothing to notify
-                     cnt = nvc;
+                     if (changes == notified) break; // nothing to notify
+                     notified = changes;
                      value = _value;
                      }
                   if (onAnalog != null) try { onAnalog(value); } catch (Exception ex) { if (onException != null) onException("notify", ex); }
@@ -242,13 +239,13 @@ namespace SOLNOTEC.Support
                }
             finally
                {
-               Volatile.Write(ref sc, 0);
+               Volatile.Write(ref notifying, 0);
                }
             // This checks again after releasing the flag, so a change made just before the release
             // is still reported.
             lock (_value_lock)
                {
-               if (nvc == cnt) break; // nothing to notify
+               if (changes == notified) break; // nothing to notify
                }
             }
          }

@@ -15,8 +15,7 @@ namespace SOLNOTEC.Support
          if (data == null) return string.Empty;
          char[] c = new char[data.Length];
          for (int i = 0; i < data.Length; i++) c[i] = (char)data[i];
-         string s = new string(c);
-         return s;
+         return new string(c);
          }
       public static byte[] StringToBytes(string data)
          {
@@ -38,8 +37,8 @@ namespace SOLNOTEC.Support
               {
               if (input[i] == '\\' && i + 3 < input.Length && input[i + 1] == 'x')
                   {
-                  int h = str_to_int(input[i + 2]);
-                  int l = str_to_int(input[i + 3]);
+                  int h = hex_to_int(input[i + 2]);
+                  int l = hex_to_int(input[i + 3]);
                   if (h >= 0 && l >= 0)
                       {
                       sb.Append((char)((h << 4) | l));
@@ -51,7 +50,7 @@ namespace SOLNOTEC.Support
               }
           return sb.ToString();
           }
-      static int str_to_int(char c)
+      static int hex_to_int(char c)
           {
           if (c >= '0' && c <= '9') return c - '0';
           if (c >= 'a' && c <= 'f') return c - 'a' + 10;

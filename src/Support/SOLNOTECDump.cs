@@ -1,6 +1,5 @@
-using System.Text;
-
 #region lib
+using System.Text;
 #endregion
 
 namespace SOLNOTEC.Support

@@ -13,10 +13,6 @@ namespace SOLNOTEC.BaseClass.EntityModel
         private bool urlEnabled = true;
         private string urlValue = string.Empty;
 
-        public SOLNOTECWebConfigurable()
-        {
-        }
-
         public bool hasUrl
         {
             get
