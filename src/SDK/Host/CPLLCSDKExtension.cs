@@ -31,7 +31,7 @@ namespace SOLNOTEC.SDK.Host
       internal void setLicenseKey(LicenseKey v) { licenseKey = v; }
       #endregion
 
-      #region licensed
+      #region debug switch
       SOLNOTECDebugSwitch solnotecDebugSwitch;
       internal SOLNOTECDebugSwitch getSolnotecDebugSwitch() { return solnotecDebugSwitch; }
       internal void setSolnotecDebugSwitch(SOLNOTECDebugSwitch v) { solnotecDebugSwitch = v; }
@@ -48,9 +48,9 @@ namespace SOLNOTEC.SDK.Host
 
       readonly object _linkLock = new object();        // lock around linking variables
       SOLNOTECPolling link;                               // link poller
-      int _cnt;                                        // link generation
+      int _generation;                                 // link generation
       Thread link_thread;                              // thread running the link
-      int link_count;                                  // generation seen by the running link
+      int link_generation;                             // generation seen by the running link
       volatile bool _dead;                             // link dispatch dead
 
       /// <summary>
@@ -116,7 +116,7 @@ namespace SOLNOTEC.SDK.Host
             if (_dead) return;
             // A link callback that is still running after doneLinking has bumped the generation
             // may not re-arm the poller for the old link.
-            if (link_thread == Thread.CurrentThread && link_count != _cnt)
+            if (link_thread == Thread.CurrentThread && link_generation != _generation)
                {
                onConsole?.Invoke(SOLNOTECKey.Decode ( - 1878564056));
                return;
@@ -124,20 +124,20 @@ namespace SOLNOTEC.SDK.Host
 
             // The generation is captured here. A timeout from an earlier generation is ignored in
             // doLinkTimedout.
-            int link_cnt = _cnt;
+            int generation = _generation;
             bool start = this.link == null;
             if (start)
                {
                this.link = new SOLNOTECPolling();
                this.link.scope = this;
-               this.link.onException = new Action<string, Exception>(onException);
+               this.link.onException = onException;
                this.link.backoffMaximum = 15 * 60; // 15 minutes max for server issues
                }
 
             // The handler is replaced on every call, so only the most recent link action and
             // generation are used.
-            this.link.onTimedout = () => doLinkTimedout(link, link_cnt);
-            if (start) this.link.Start(period: 60); // poll once a minute, this gives resiliancy for dropped packets (mostly power cycle issues)
+            this.link.onTimedout = () => doLinkTimedout(link, generation);
+            if (start) this.link.Start(period: 60); // poll once a minute, this gives resiliency for dropped packets (mostly power cycle issues)
             // Called on every request, including the one that starts the poller.
             this.link.Failed();
             }
@@ -147,15 +147,15 @@ namespace SOLNOTEC.SDK.Host
       /// Runs link only if the generation still matches. While it runs, it records its thread so
       /// that linkAgain and doneLinking can tell when they are called from inside it.
       /// </summary>
-      private void doLinkTimedout(Action link, int cnt)
+      private void doLinkTimedout(Action link, int generation)
          {
-         if (onConsole != null) onConsole(string.Format(SOLNOTECKey.Decode ( - 1878561592), cnt));
+         if (onConsole != null) onConsole(string.Format(SOLNOTECKey.Decode ( - 1878561592), generation));
 
          lock (_linkLock)
             {
-            if (_dead || cnt != _cnt) return;
+            if (_dead || generation != _generation) return;
             link_thread = Thread.CurrentThread;
-            link_count = cnt;
+            link_generation = generation;
             }
          try
             {
@@ -188,12 +188,12 @@ namespace SOLNOTEC.SDK.Host
             {
             if (dispose) _dead = true;
 
-            ++_cnt;
+            ++_generation;
             // When called from inside the running link, the link's generation is moved forward so
             // that link can call linkAgain again.
             if (link_thread == Thread.CurrentThread)
                {
-               link_count = _cnt;
+               link_generation = _generation;
                }
 
             // The poller is detached under the lock and disposed after the lock is released, so
@@ -207,25 +207,25 @@ namespace SOLNOTEC.SDK.Host
       protected void establishDebugging()
          {
          if (onConsole != null) onConsole(SOLNOTECKey.Decode ( - 1878561691));
-         getSolnotecDebugSwitch().onException = new Action<string, Exception>(onException);
+         getSolnotecDebugSwitch().onException = onException;
          getSolnotecDebugSwitch().onConsole = isTesting ? toConsole : null;
-         getSolnotecDebugSwitch().onChanged = new Action<bool>(onChanged);
-         getSolnotecDebugSwitch().alsoOn = new Func<bool>(alsoOn);
+         getSolnotecDebugSwitch().onChanged = onChanged;
+         getSolnotecDebugSwitch().alsoOn = alsoOn;
          getSolnotecDebugSwitch().Start();
          }
 
-      void onChanged(bool obj)
+      void onChanged(bool on)
          {
          // The argument is overwritten; the switch's own isOn state is the value applied
          // everywhere.
-         obj = getSolnotecDebugSwitch().isOn;
-         isTesting = obj;
+         on = getSolnotecDebugSwitch().isOn;
+         isTesting = on;
 
-         Settings.isTesting = obj;
-         getSolnotecDebugSwitch().onConsole = obj ? toConsole : null;
-         if (onConsole != null) onConsole(string.Format(SOLNOTECKey.Decode ( - 1878561712), obj, nd != null));
-         if (nd != null) nd.onConsole = obj ? toConsole : null;
-         debuggingChanged(obj);
+         Settings.isTesting = on;
+         getSolnotecDebugSwitch().onConsole = on ? toConsole : null;
+         if (onConsole != null) onConsole(string.Format(SOLNOTECKey.Decode ( - 1878561712), on, nd != null));
+         if (nd != null) nd.onConsole = on ? toConsole : null;
+         debuggingChanged(on);
          }
 
       public virtual void debuggingChanged(bool on)
@@ -312,7 +312,7 @@ namespace SOLNOTEC.SDK.Host
          return false;
          }
 
-      public ConfigurationItemErrors handleApplyConfigurationItemsReturn()
+      public new ConfigurationItemErrors handleApplyConfigurationItemsReturn()
          {
          if (onConsole != null) onConsole(string.Format(SOLNOTECKey.Decode ( - 1878561049), firstCall));
          // On the first call, if a link poller already exists, entries carrying this particular

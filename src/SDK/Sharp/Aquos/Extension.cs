@@ -49,17 +49,17 @@ namespace SOLNOTEC.SDK.Sharp.Aquos
             // during setup is missed.
             sharp = disp.sharp;
             sharp.setConsole(isTesting ? toConsole : null);
-            sharp.onException = new Action<string, Exception>(onException);
-            sharp.onSend = new Action<string>(send);
-            sharp.onAdd = new Action<SOLNOTECBaseDevice>(send);
-            sharp.onUpdate = new Action<SOLNOTECBaseDevice>(warm);
+            sharp.onException = onException;
+            sharp.onSend = send;
+            sharp.onAdd = added;
+            sharp.onUpdate = updated;
             disp.build();
             disp.media.nodes[SOLNOTECKey.Decode ( - 1878602229)].Entity = base.ControllerId;
 
 
             display = new CPLLCSDKDeviceFlatPanelDisplay(this, disp); // must allocate before standardPrompts, which could Link!
             display.onConsole = toConsole;
-            display.onException = new Action<string, Exception>(onException);
+            display.onException = onException;
 
 
             standardPrompts();
@@ -69,7 +69,7 @@ namespace SOLNOTEC.SDK.Sharp.Aquos
 
 
             // Subscribed last, so received data never reaches a partly built sharp or display.
-            if (Transport != null) Transport.DataReceived += new EventHandler<GenericEventArgs<string>>(received);
+            if (Transport != null) Transport.DataReceived += received;
             }
          catch (Exception e) { onException(SOLNOTECKey.Decode ( - 1878560945), e); }
          }
@@ -77,9 +77,7 @@ namespace SOLNOTEC.SDK.Sharp.Aquos
       public override void Dispose()
          {
          if (onConsole != null) onConsole(SOLNOTECKey.Decode ( - 1878560984));
-         // A new delegate for the same method and target equals the one added, so this
-         // unsubscribes it.
-         if (Transport != null) Transport.DataReceived -= new EventHandler<GenericEventArgs<string>>(received);
+         if (Transport != null) Transport.DataReceived -= received;
          sharp?.Dispose();
          display?.Dispose();
          base.Dispose();
@@ -93,36 +91,36 @@ namespace SOLNOTEC.SDK.Sharp.Aquos
 
       static SharpDisplay createDisplay()
          {
-         var c = new SOLNOTECSharp();
-         var s = c.display;
-         s.Name = SOLNOTECKey.Decode ( - 1878602342);
-         s.URL = SOLNOTECKey.Decode ( - 1878561008);
-         s.isAvailable = true;
+         var sharp = new SOLNOTECSharp();
+         var device = sharp.display;
+         device.Name = SOLNOTECKey.Decode ( - 1878602342);
+         device.URL = SOLNOTECKey.Decode ( - 1878561008);
+         device.isAvailable = true;
 
-         var m = new SOLNOTECMediaContentContext();
-         m.hasMicrophone = false;
-         m.hasVideoCamera = false;
-         m.videoDisplay = SOLNOTECMediaContentContextSuitability.Primary;
-         m.speaker = SOLNOTECMediaContentContextSuitability.Secondary;
+         var context = new SOLNOTECMediaContentContext();
+         context.hasMicrophone = false;
+         context.hasVideoCamera = false;
+         context.videoDisplay = SOLNOTECMediaContentContextSuitability.Primary;
+         context.speaker = SOLNOTECMediaContentContextSuitability.Secondary;
 
-         s.Capabilities.mediaContentContext = m;
-         return s;
+         device.Capabilities.mediaContentContext = context;
+         return device;
          }
       static CPLLCSDKDeviceSettings createSettings()
          {
-         var s = new CPLLCSDKDeviceSettings();
-         s.isExtension = true;
-         s.licenseKey = SOLNOTECKey.Decode ( - 1878562611);
-         s.isDevice = false;
-         s.hasActions = false;
-         s.hasEvents = false;
-         s.hasEnableDisable = false;
-         s.useSaveState = false;
-         s.promptPolling = false;
+         var settings = new CPLLCSDKDeviceSettings();
+         settings.isExtension = true;
+         settings.licenseKey = SOLNOTECKey.Decode ( - 1878562611);
+         settings.isDevice = false;
+         settings.hasActions = false;
+         settings.hasEvents = false;
+         settings.hasEnableDisable = false;
+         settings.useSaveState = false;
+         settings.promptPolling = false;
          // The extension talks through a serial transport and has no device-level actions, events
          // or saved state.
-         s.isSerial = true;
-         return s;
+         settings.isSerial = true;
+         return settings;
          }
 
       public override void licenseStateChanged(bool state)
@@ -149,27 +147,27 @@ namespace SOLNOTEC.SDK.Sharp.Aquos
 
          nd.addString(Tag(0), SOLNOTECKey.Decode ( - 1878562105), SOLNOTECKey.Decode ( - 1878562133), string.Empty);
          // This adds prompts 1 to 9 after prompt 0, giving ten mapping slots, Tag(0) to Tag(9),
-         // which mapIR reads back in the same order.
-         for (int i = 1; i <= 9; i++) nd.addString(Tag(i), string.Format(SOLNOTECKey.Decode ( - 1878561824), i), string.Format(SOLNOTECKey.Decode ( - 1878561803), i, i, i), string.Empty);
+         // which mapInputNames reads back in the same order.
+         for (int i = 1; i <= SharpDisplay.cInputs; i++) nd.addString(Tag(i), string.Format(SOLNOTECKey.Decode ( - 1878561824), i), string.Format(SOLNOTECKey.Decode ( - 1878561803), i, i, i), string.Empty);
 
-         endExtension(new DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc(ApplyConfigurationItems));
+         endExtension(ApplyConfigurationItems);
          }
       static string Tag(int i) { return string.Format(SOLNOTECKey.Decode ( - 1878547981), SOLNOTECKey.Decode ( - 1878562023), i); }
       /// <summary>
       /// Always returns ten entries. A prompt that is unset or only whitespace becomes an empty
       /// string.
       /// </summary>
-      List<string> mapIR()
+      List<string> mapInputNames()
          {
          if (onConsole != null) onConsole(SOLNOTECKey.Decode ( - 1878562027));
-         return Enumerable.Range(0, 10).Select(i => getIR(i)).ToList();
+         return Enumerable.Range(0, 10).Select(i => getInputName(i)).ToList();
          }
 
       void send(string s)
          {
          // The trailing carriage returns are trimmed only for the log line; the command is sent
          // unchanged.
-         if (onConsole != null) onConsole(SOLNOTECKey.Decode ( - 1878559503) + s.TrimEnd(new char[] { '\r' }) + SOLNOTECKey.Decode ( - 1878605009));
+         if (onConsole != null) onConsole(SOLNOTECKey.Decode ( - 1878559503) + s.TrimEnd('\r') + SOLNOTECKey.Decode ( - 1878605009));
 
          if (!enabled)
             {
@@ -190,7 +188,7 @@ namespace SOLNOTEC.SDK.Sharp.Aquos
 
       void received(object sender, GenericEventArgs<string> e)
          {
-         if (onConsole != null) onConsole(SOLNOTECKey.Decode ( - 1878559666) + (e?.Data ?? string.Empty).TrimEnd(new char[] { '\r' }) + SOLNOTECKey.Decode ( - 1878605009));
+         if (onConsole != null) onConsole(SOLNOTECKey.Decode ( - 1878559666) + (e?.Data ?? string.Empty).TrimEnd('\r') + SOLNOTECKey.Decode ( - 1878605009));
          sharp.Received(e?.Data);
          }
 
@@ -224,7 +222,7 @@ namespace SOLNOTEC.SDK.Sharp.Aquos
             if (eDict.Count == 0)
                {
                sharp.pollingSeconds = nd.getPollingSeconds();
-               if (!string.IsNullOrEmpty(channelId)) sharp.Link(mapIR());
+               if (!string.IsNullOrEmpty(channelId)) sharp.Link(mapInputNames());
                RaiseDefinitionChangedEvent(); // needed when you change the definitions causing the runtime to refresh them
                display.Update();
                onEnd();
@@ -247,11 +245,11 @@ namespace SOLNOTEC.SDK.Sharp.Aquos
       /// Both handlers only refresh the reported display state; they do not send anything
       /// themselves.
       /// </summary>
-      void send(SOLNOTECBaseDevice d) { display?.Update(); } // any state change
-      void warm(SOLNOTECBaseDevice d) { display?.Update(); } // any settings data change
+      void added(SOLNOTECBaseDevice d) { display?.Update(); } // any state change
+      void updated(SOLNOTECBaseDevice d) { display?.Update(); } // any settings data change
 
       #region util
-      string getIR(int i) { return (nd.getString(Tag(i)) ?? string.Empty).Trim(); }
+      string getInputName(int i) { return (nd.getString(Tag(i)) ?? string.Empty).Trim(); }
       #endregion
       }
    }
