@@ -21,7 +21,7 @@ namespace Tests
         class PlainList : CPLLCSDKDeviceListInterlock
         {
             public PlainList(ICPLLCOwner owner) : base(owner, new SOLNOTECListButtonsDevice(), "Picture", 4) { }
-            protected override CPLLCSDKExtensionUIButtonList newList(string item, int number) { return new CPLLCSDKExtensionUIButtonList(hcc(), null, 100, item, number); }
+            protected override CPLLCSDKExtensionUIButtonList newList(string item, int number) { return new CPLLCSDKExtensionUIButtonList(listOwner(), null, 100, item, number); }
         }
 
         [Fact]

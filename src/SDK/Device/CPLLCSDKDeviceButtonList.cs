@@ -29,15 +29,15 @@ namespace SOLNOTEC.SDK.Device
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke($"{cta().Name} List >> {item} >> {number} button(s)");
-            return new CPLLCSDKExtensionUIButtonList(hcc(), hcd().coverType, 100, item, number);
+            onConsole?.Invoke($"{ownerDevice().Name} List >> {item} >> {number} button(s)");
+            return new CPLLCSDKExtensionUIButtonList(listOwner(), listDevice().coverType, 100, item, number);
         }
 
         /// <summary>The device the owner drives.</summary>
-        protected SOLNOTECBaseDevice cta() { return owner.Device; }
+        protected SOLNOTECBaseDevice ownerDevice() { return owner.Device; }
         /// <summary>The owner the list is shown for.</summary>
-        protected ICPLLCOwner hcc() { return owner; }
+        protected ICPLLCOwner listOwner() { return owner; }
         /// <summary>The list-buttons device.</summary>
-        protected SOLNOTECListButtonsDevice hcd() { return device; }
+        protected SOLNOTECListButtonsDevice listDevice() { return device; }
     }
 }

@@ -9,8 +9,8 @@ namespace SOLNOTEC.SDK.Device
 
         protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke($"{cta().Name} Mode >> {item} >> {number} button(s)");
-            return new CPLLCSDKExtensionUIListInterlock(hcc(), hcd().coverType, 100, item, number);
+            onConsole?.Invoke($"{ownerDevice().Name} Mode >> {item} >> {number} button(s)");
+            return new CPLLCSDKExtensionUIListInterlock(listOwner(), listDevice().coverType, 100, item, number);
         }
 
         /// <summary>
@@ -23,7 +23,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public void setMode(string mode)
         {
-            onConsole?.Invoke($"{cta().Name} Mode among >> {mode}");
+            onConsole?.Invoke($"{ownerDevice().Name} Mode among >> {mode}");
             (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
     }
